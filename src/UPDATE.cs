@@ -134,6 +134,7 @@ namespace Update
                 if (Directory.GetFiles(Folder_Path, "Xem_gio.*").Length > 0)
                 {
                     ten = "Xem_gio.exe";
+                    program_up = ten;
                     End_Tast(ten);
                     delete(ten);
                     luu = Folder_Path + "\\" + ten;
@@ -145,6 +146,7 @@ namespace Update
                 if (Directory.GetFiles(Folder_Path, "HTML_TO_DATA.*").Length > 0)
                 {
                     ten = "HTML_TO_DATA.exe";
+                    program_up = ten;
                     End_Tast(ten);
                     delete(ten);
                     luu = Folder_Path + "\\" + ten;
@@ -157,6 +159,7 @@ namespace Update
                 if (File.Exists(Folder_Path + "\\" + "QuanLyNhan_luc.exe"))
                 {
                     ten = "QuanLyNhan_luc.exe";
+                    program_up = ten;
                     End_Tast(ten);
                     delete(ten);
                     luu = Folder_Path + "\\" + ten;
