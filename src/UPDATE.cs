@@ -335,7 +335,6 @@ namespace Update
                     try
                     {
                         File.Delete(Folder_Path + "\\" + file_name);
-                        await Task.Delay(2000);
                     }
                     catch { }
                 }
