@@ -45,6 +45,7 @@ namespace Update
             if (!onlyInstance)
             {
                 this.Close();
+                return;
             }
 
             lay_thong_tin();
@@ -57,15 +58,10 @@ namespace Update
 
                 double bytesIn = double.Parse(e.BytesReceived.ToString());
                 double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
-                double percentage = bytesIn / totalBytes * 100;
+                double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
 
                 lbl_st2.Text = "Downloaded: " + int.Parse(System.Math.Truncate(percentage).ToString()).ToString() + "% - " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString();
                 progressBar1.Value = int.Parse(System.Math.Truncate(percentage).ToString());
-                if (e.BytesReceived == e.TotalBytesToReceive)
-                {
-                    Process.Start(Folder_Path + "\\" + program_up);
-                    this.Close();
-                }
             }
             ));
         }
@@ -74,7 +70,14 @@ namespace Update
         {
             this.BeginInvoke((MethodInvoker)(() =>
             {
+                if (e.Error != null)
+                {
+                    MessageBox.Show("Lỗi: E4: " + e.Error.Message + " - " + Folder_Path, "UPDATE " + luu);
+                    return;
+                }
                 hoanthanh = 1;
+                Process.Start(Folder_Path + "\\" + program_up);
+                this.Close();
             }));
 
 
@@ -82,7 +85,7 @@ namespace Update
         #endregion
 
         #region update
-        public void lay_thong_tin()
+        public async void lay_thong_tin()
         {
             string ten = "";
             if (File.Exists(Folder_Path + "\\" + "Program.txt"))
@@ -100,7 +103,7 @@ namespace Update
                             Process[] pname = Process.GetProcessesByName((string)ten.Replace(".exe", ""));
                             if (pname.Length != 0)
                             {
-                                End_Tast(ten.Replace(".exe", ""));
+                                await End_Tast(ten.Replace(".exe", ""));
                             }
                         }
                         catch (Exception Ex)
@@ -110,8 +113,8 @@ namespace Update
                         luu = Folder_Path + "\\" + ten;
                         link = "http://updates.example/UPDATE/" + ten;
                         lbl_st.Text = "CẬP NHẬT PHẦN MỀM " + ten.ToUpper();
-                        delete(ten);
-                        update(ten);
+                        await delete(ten);
+                        await update(ten);
                     }
                 }
                 catch (Exception ex)
@@ -124,35 +127,36 @@ namespace Update
                 if (File.Exists(Folder_Path + "\\" + "KiemTraDuLieu130.exe"))
                 {
                     ten = "KiemTraDuLieu130.exe";
-                    End_Tast(ten);
-                    delete(ten);
+                    program_up = ten;
+                    await End_Tast(ten);
+                    await delete(ten);
                     luu = Folder_Path + "\\" + ten;
                     link = "http://updates.example/UPDATE/" + ten;
                     lbl_st.Text = "Thực hiện cập nhật " + ten.ToUpper();
-                    update("KiemTraDuLieu130");
+                    await update("KiemTraDuLieu130");
                 }
                 if (Directory.GetFiles(Folder_Path, "Xem_gio.*").Length > 0)
                 {
                     ten = "Xem_gio.exe";
                     program_up = ten;
-                    End_Tast(ten);
-                    delete(ten);
+                    await End_Tast(ten);
+                    await delete(ten);
                     luu = Folder_Path + "\\" + ten;
                     link = "http://updates.example/UPDATE/" + ten;
                     lbl_st.Text = "CẬP NHẬT PHẦN MỀM " + ten.ToUpper();
-                    update("Xem_gio");
+                    await update("Xem_gio");
                 }
 
                 if (Directory.GetFiles(Folder_Path, "HTML_TO_DATA.*").Length > 0)
                 {
                     ten = "HTML_TO_DATA.exe";
                     program_up = ten;
-                    End_Tast(ten);
-                    delete(ten);
+                    await End_Tast(ten);
+                    await delete(ten);
                     luu = Folder_Path + "\\" + ten;
                     link = "http://updates.example/UPDATE/" + ten;
                     lbl_st.Text = "CẬP NHẬT PHẦN MỀM " + ten.ToUpper();
-                    update("HTML_TO_DATA");
+                    await update("HTML_TO_DATA");
                 }
 
 
@@ -160,18 +164,18 @@ namespace Update
                 {
                     ten = "QuanLyNhan_luc.exe";
                     program_up = ten;
-                    End_Tast(ten);
-                    delete(ten);
+                    await End_Tast(ten);
+                    await delete(ten);
                     luu = Folder_Path + "\\" + ten;
                     link = "http://updates.example/UPDATE/" + ten;
                     lbl_st.Text = "Thực hiện cập nhật " + ten.ToUpper();
-                    update("QuanLyNhan_luc");
+                    await update("QuanLyNhan_luc");
                 }
             }
 
         }
 
-        public async void update(string ten_phan_mem)
+        public async Task update(string ten_phan_mem)
         {
             if (ten_phan_mem.Contains("KiemTraDuLieu130"))
             {
@@ -187,7 +191,7 @@ namespace Update
 
                     using (WebClient wc = new WebClient())
                     {
-                        wc.DownloadFile(danhSachUrl, localDanhSach);
+                        await wc.DownloadFileTaskAsync(danhSachUrl, localDanhSach);
                     }
 
                     // Đọc danh sách
@@ -206,7 +210,7 @@ namespace Update
                         {
                             using (WebClient wc = new WebClient())
                             {
-                                wc.DownloadFile(fileUrl, localFile);
+                                await wc.DownloadFileTaskAsync(fileUrl, localFile);
                             }
                         }
                         catch (Exception)
@@ -230,7 +234,7 @@ namespace Update
                         client.DownloadFileAsync(new Uri(link), luu);
                     }));
                     thread.Start();
-                    while (hoanthanh == 1)
+                    while (hoanthanh == 0)
                     {
                         await Task.Delay(1000);
                     }
@@ -257,7 +261,7 @@ namespace Update
                         client.DownloadFileAsync(new Uri(link), luu);
                     }));
                     thread.Start();
-                    while (hoanthanh == 1)
+                    while (hoanthanh == 0)
                     {
                         await Task.Delay(1000);
                     }
@@ -283,7 +287,7 @@ namespace Update
             return Path.GetFullPath(path).StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
-        public async void End_Tast(string phan_mem)
+        public async Task End_Tast(string phan_mem)
         {
             try
             {
@@ -295,7 +299,7 @@ namespace Update
                         if (p.ProcessName == phan_mem.Replace(".exe", "")) p.CloseMainWindow();
                     }
                     lbl_st.Text = "Thực hiện thoát phần mềm " + phan_mem;
-                    while (pname.Length == 0)
+                    while (Process.GetProcessesByName(phan_mem.Replace(".exe", "")).Length != 0)
                     {
                         await Task.Delay(1000);
                         count = count + 1;
@@ -325,7 +329,7 @@ namespace Update
             }
         }
 
-        public async void delete(string file)
+        public async Task delete(string file)
         {
             if (file == "Xem_gio.exe")
             {
