@@ -25,7 +25,7 @@ namespace Update
         private string luu = "";
         private string program_up = "";
         private int count = 0;
-        private string Folder_Path = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location).ToString();
+        private string Folder_Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         private int hoanthanh = 0;
         private System.ComponentModel.IContainer components = null;
 
@@ -99,8 +99,8 @@ namespace Update
                         ten = result[0];
                         try
                         {
-                            program_up = (string)ten;
-                            Process[] pname = Process.GetProcessesByName((string)ten.Replace(".exe", ""));
+                            program_up = ten;
+                            Process[] pname = Process.GetProcessesByName(ten.Replace(".exe", ""));
                             if (pname.Length != 0)
                             {
                                 await End_Tast(ten.Replace(".exe", ""));
@@ -291,7 +291,7 @@ namespace Update
         {
             try
             {
-                Process[] pname = Process.GetProcessesByName(((string)phan_mem).Replace(".exe", ""));
+                Process[] pname = Process.GetProcessesByName(phan_mem.Replace(".exe", ""));
                 if (pname.Length != 0)
                 {
                     foreach (Process p in pname)
