@@ -56,12 +56,12 @@ namespace Update
             this.BeginInvoke((MethodInvoker)(() =>
             {
 
-                double bytesIn = double.Parse(e.BytesReceived.ToString());
-                double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+                double bytesIn = e.BytesReceived;
+                double totalBytes = e.TotalBytesToReceive;
                 double percentage = totalBytes > 0 ? bytesIn / totalBytes * 100 : 0;
 
-                lbl_st2.Text = "Downloaded: " + int.Parse(System.Math.Truncate(percentage).ToString()).ToString() + "% - " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString();
-                progressBar1.Value = int.Parse(System.Math.Truncate(percentage).ToString());
+                lbl_st2.Text = "Downloaded: " + (int)percentage + "% - " + e.BytesReceived + " of " + e.TotalBytesToReceive;
+                progressBar1.Value = (int)percentage;
             }
             ));
         }
