@@ -1,13 +1,10 @@
 using System;
 using System.Windows.Forms;
 using System.Net;
-using System.Resources;
 
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Reflection;
 using System.Diagnostics;
-using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using System.ComponentModel;
